@@ -11,30 +11,34 @@ namespace DirectoryClone
         static int m_totalCount = 0;
         static int m_filesProcessed = 0;
         /// <summary>
-        /// Recursive entry point. Every call, including each recursive one, resets the shared
-        /// static counters and recounts its own subtree, so reported totals belong to the call that
-        /// made them.
+        /// Entry point. It resets the shared static counters and counts the whole tree once; the
+        /// recursive calls for the subfolders carry on with the same counts.
         /// </summary>
-        public static async Task<bool> CloneDirAsync(string SourceDir, string DestDir, Action<State, string, long, long> progress_)
-        {
-            m_filesProcessed = 0;
-            m_totalCount = 0;
+        public static Task<bool> CloneDirAsync(string SourceDir, string DestDir, Action<State, string, long, long> progress_) => CloneDirAsync(SourceDir, DestDir, progress_, false);
 
-            try
+        private static async Task<bool> CloneDirAsync(string SourceDir, string DestDir, Action<State, string, long, long> progress_, bool subFolder_)
+        {
+            if (!subFolder_)
             {
-                if (!Directory.Exists(DestDir))
+                m_filesProcessed = 0;
+                m_totalCount = 0;
+
+                try
                 {
-                    Directory.CreateDirectory(DestDir);
+                    if (!Directory.Exists(DestDir))
+                    {
+                        Directory.CreateDirectory(DestDir);
+                    }
+                    // Counting runs before any copying. A missing source throws here and reports Error
+                    // with zero counts, after the target folder may already exist.
+                    m_totalCount = TotalFileCount(SourceDir);
+                    progress_?.Invoke(State.DataReceived, string.Format("Total Files to copy {0}", m_totalCount), m_totalCount, 0);
                 }
-                // Counting runs before any copying. A missing source throws here and reports Error
-                // with zero counts, after the target folder may already exist.
-                m_totalCount = TotalFileCount(SourceDir);
-                progress_?.Invoke(State.DataReceived, string.Format("Total Files to copy {0}", m_totalCount), m_totalCount, 0);
-            }
-            catch (Exception ex)
-            {
-                progress_?.Invoke(State.Error, ex.Message, 0, 0);
-                return false;
+                catch (Exception ex)
+                {
+                    progress_?.Invoke(State.Error, ex.Message, 0, 0);
+                    return false;
+                }
             }
 
             try
@@ -43,8 +47,6 @@ namespace DirectoryClone
                 foreach (string d in
                           Directory.GetDirectories(SourceDir))
                 {
-                    // Subfolders also advance the processed count, alongside files.
-                    m_filesProcessed++;
                     var dirName = Path.GetFileName(d);
                     if (!Directory.Exists(Path.Combine(DestDir, dirName)))
                     {
@@ -52,7 +54,7 @@ namespace DirectoryClone
                     }
                     // Result blocks until the subfolder copy finishes. A false result stops the
                     // copy without a Done report at this level.
-                    var result = CloneDirAsync(d, Path.Combine(DestDir, dirName), progress_);
+                    var result = CloneDirAsync(d, Path.Combine(DestDir, dirName), progress_, true);
                     if (!result.Result)
                         return false;
                 }
@@ -80,7 +82,8 @@ namespace DirectoryClone
                 progress_?.Invoke(State.Error, ex.Message, m_totalCount, m_totalCount);
                 return false;
             }
-            progress_?.Invoke(State.Done, "Completed", m_totalCount, m_filesProcessed);
+            if (!subFolder_)
+                progress_?.Invoke(State.Done, "Completed", m_totalCount, m_filesProcessed);
             return true;
 
         }
@@ -90,15 +93,8 @@ namespace DirectoryClone
             //get path files count
             int count = 0;
 
-            // GetFileCount searches recursively, so subfolder files are counted again below. With
-            // 1 root file and 2 in one subfolder, the result is 3 + 2 = 5.
+            // GetFileCount searches recursively, so subfolder files are counted too.
             count += GetFileCount(path);
-            //add files count of each subfolder
-            foreach (string d in
-                      Directory.EnumerateDirectories(path))
-            {
-                count += GetFileCount(d);
-            }
 
             return count;
 

@@ -279,7 +279,7 @@ WHERE p.module_name = 'units_weight'";
                     await AddInsuranceCompany(clientId, pins);
                 }
 
-                visit.VisitInsurance.pinsid = pins.Idx;
+                visit.VisitInsurance.sinsid = pins.Idx;
             }
 
             if (visit.VisitInsurance.recordstatus == "Existing")
@@ -349,7 +349,7 @@ WHERE p.module_name = 'units_weight'";
             if (!string.IsNullOrWhiteSpace(xLabPatient.visit.sample.collectedBy))
             {
                 var uid = await GetOrAddUser(sysUsers, xLabPatient.visit.sample.collectedBy, xLabPatient.visit.sample.s_bycollected.Value, clientId);
-                visit.Samples[0].Orderedby = uid;
+                visit.Samples[0].Collectedby = uid;
             }
 
             if (visit.Samples[0].recordstatus == "Existing")
@@ -376,8 +376,8 @@ WHERE p.module_name = 'units_weight'";
                 {
                     enabled = true,
                     code = xUsr.ucode,
-                    lastName = xUsr.UFname,
-                    firstName = xUsr.ULname,
+                    lastName = xUsr.ULname,
+                    firstName = xUsr.UFname,
                     username = xUsr.ULogin,
                     password = PasswordHash.HashPassword(xUsr.UPassword),
                     homePage = "/portal/inbox",
@@ -416,8 +416,8 @@ WHERE p.module_name = 'units_weight'";
                 {
                     enabled = true,
                     code = phy.doc_code,
-                    lastName = phy.doc_fname,
-                    firstName = phy.doc_lname,
+                    lastName = phy.doc_lname,
+                    firstName = phy.doc_fname,
                     username = phy.doc_code,
                     homePage = "/portal/inbox"
                 };
