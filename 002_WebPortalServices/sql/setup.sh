@@ -3,7 +3,7 @@
 # ("demo") afresh from the schemas beside this script, with the user of WEBPORTAL_DB's default.
 set -e
 cd "$(dirname "$0")"
-if ! command -v mariadbd >/dev/null && [ ! -x /usr/sbin/mariadbd ]; then
+if ! dpkg-query -W -f='${Status}' mariadb-server 2>/dev/null | grep -q 'ok installed'; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server >/dev/null
 fi

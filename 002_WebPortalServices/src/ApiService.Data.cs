@@ -139,7 +139,7 @@ namespace WebPortal.Services
             return Task.FromResult(true);
         }
 
-        async Task<List<T>> QueryList<T>(MySqlConnection db_, string sql_, object param_ = null)
+        static async Task<List<T>> QueryList<T>(MySqlConnection db_, string sql_, object param_ = null)
         {
             using (db_)
             {
