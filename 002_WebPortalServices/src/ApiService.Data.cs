@@ -109,6 +109,7 @@ namespace WebPortal.Services
             var userCode = xSample.orderedby ?? "";
             if (userCode.Length > clientId.Length && userCode.Contains(clientId))
                 userCode = userCode.Substring(clientId.Length);
+            var orderedby = sysUsers.FirstOrDefault(u => string.Compare(u.code, userCode, StringComparison.OrdinalIgnoreCase) == 0)?.id;
 
             // Update / Create Orders of the tests the client has
             foreach (var itm in xSample.orders)
@@ -121,7 +122,7 @@ namespace WebPortal.Services
                 {
                     test_idx = test.idx,
                     icd_idx = sysIcds.FirstOrDefault(i => i.code == itm.icd_code)?.idx,
-                    orderedby = sysUsers.FirstOrDefault(u => string.Compare(u.code, userCode, StringComparison.OrdinalIgnoreCase) == 0)?.id
+                    orderedby = orderedby
                 });
             }
 
