@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Dapper;
 using MySqlConnector;
@@ -137,17 +138,23 @@ public class ApiServiceTests
         Assert.Equal(visit.VisitInsurance.sinsid, Client<int>("SELECT Idx FROM insurance_company WHERE CarrierCode = @code", new { code = "S" + tag }));
         Assert.Equal(sample.Ordering_provider, Client<int>("SELECT id FROM physician WHERE code = @code", new { code = "D" + tag }));
         Assert.Equal("Greg House", Client<string>(userName + "code = @code", new { code = "D" + tag }));
+        // A physician with no xLab password gets none that the code gives away
+        var hash = Client<string>("SELECT password FROM users WHERE code = @code", new { code = "D" + tag }).Split('.');
+        Assert.NotEqual(hash[2], Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2($"#D{tag}#", Convert.FromBase64String(hash[1]), 100000, HashAlgorithmName.SHA256, 32)));
         Assert.Equal("Olga Orr", Client<string>(userName + "id = @Orderedby", sample));
         Assert.Equal("Carl Cole", Client<string>(userName + "id = @Collectedby", sample));
         Assert.Equal(sample.Medications.Single().med_idx, Client<int>("SELECT Idx FROM medication WHERE Name = @code", new { code = "M" + tag }));
         var order = Assert.Single(sample.Orders);
         Assert.Equal((testId, icdId, sample.Orderedby), (order.test_idx, order.icd_idx, order.orderedby));
 
-        // A later mapping marks what xLab no longer has for deletion
+        // A later mapping marks what xLab no longer has for deletion, and finds the physician by upin
+        var physician = sample.Ordering_provider;
         sample.Medications[0].recordstatus = order.recordstatus = "Existing";
         xSample.medications.Clear();
         xSample.orders.Clear();
+        xSample.doc_code = "X" + tag;
         await api.MapXlabToMaster(mpObj, xLabPatient, ClientId);
+        Assert.Equal(physician, sample.Ordering_provider);
         Assert.Equal(new[] { "Delete", "Delete" }, new[] { sample.Medications[0].recordstatus, order.recordstatus });
     }
 }

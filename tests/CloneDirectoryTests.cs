@@ -1,6 +1,8 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using DirectoryClone;
 using xLab.Enums;
@@ -40,5 +42,30 @@ public class CloneDirectoryTests
         Assert.False(await CloneDirectory.CloneDirAsync(TempDir(), TempDir(), (s, m, t, p) => reports.Add((s, t, p))));
 
         Assert.Equal(new[] { (State.Error, 0L, 0L) }, reports);
+    }
+
+    class OneThreadContext : SynchronizationContext
+    {
+        public readonly BlockingCollection<(SendOrPostCallback, object)> Queue = new();
+        public override void Post(SendOrPostCallback d, object state) => Queue.Add((d, state));
+    }
+
+    [Fact]
+    public void Clone_started_on_a_single_threaded_context_finishes()
+    {
+        var source = TempDir();
+        Directory.CreateDirectory(Path.Combine(source, "sub"));
+        File.WriteAllText(Path.Combine(source, "sub", "b.txt"), "b");
+        var context = new OneThreadContext();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(context);
+            CloneDirectory.CloneDirAsync(source, TempDir(), null).ContinueWith(t => context.Queue.CompleteAdding(), TaskScheduler.Default);
+            foreach (var (d, state) in context.Queue.GetConsumingEnumerable())
+                d(state);
+        }) { IsBackground = true };
+
+        thread.Start();
+        Assert.True(thread.Join(10000));
     }
 }

@@ -52,10 +52,10 @@ namespace DirectoryClone
                     {
                         Directory.CreateDirectory(Path.Combine(DestDir, dirName));
                     }
-                    // Result blocks until the subfolder copy finishes. A false result stops the
+                    // Awaits the subfolder copy. A false result stops the
                     // copy without a Done report at this level.
                     var result = CloneDirAsync(d, Path.Combine(DestDir, dirName), progress_, true);
-                    if (!result.Result)
+                    if (!await result)
                         return false;
                 }
                 String[] files = Directory.GetFiles(SourceDir);

@@ -107,7 +107,7 @@ namespace WebPortal.Services
             var sample = MpObj.Patient.Visits[0].Samples[0];
             var xSample = xLabPatient.visit.sample;
             var userCode = xSample.orderedby ?? "";
-            if (userCode.Length > clientId.Length && userCode.Contains(clientId))
+            if (userCode.Length > clientId.Length && userCode.StartsWith(clientId))
                 userCode = userCode.Substring(clientId.Length);
             var orderedby = sysUsers.FirstOrDefault(u => string.Compare(u.code, userCode, StringComparison.OrdinalIgnoreCase) == 0)?.id;
 

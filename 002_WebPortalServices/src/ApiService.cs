@@ -204,7 +204,7 @@ WHERE p.module_name = 'units_weight'";
                 var phyId = await TryAddPhysician(sysPhysicians, xLabPatient.visit.sample.doc_code, xLabPatient, clientId_);
                 if (phyId != null)
                 {
-                    var phy = sysPhysicians.Find(p => p.code == xLabPatient.visit.sample.doc_code);
+                    var phy = sysPhysicians.Find(p => p.id == phyId);
                     var userId = await GetOrAddPhysicianAsUser(sysUsers, phy.code, xLabPatient.visit.sample.s_orderphysician, clientId_);
                 }
                 else
@@ -314,8 +314,8 @@ WHERE p.module_name = 'units_weight'";
 
                     phy = await AddPhysician(clientId, newPhy);
                     sysPhysicians.Add(phy);
-                    phyId = phy.id;
                 }
+                phyId = phy.id;
             }
 
             return phyId;
@@ -331,11 +331,11 @@ WHERE p.module_name = 'units_weight'";
 
             if (xLabPatient.visit.sample.s_orderphysician != null)
             {
-                var phyId = TryAddPhysician(sysPhysicians, xLabPatient.visit.sample.doc_code, xLabPatient, clientId);
-                visit.Samples[0].Ordering_provider = phyId.Result;
-                if (phyId.Result != null)
+                var phyId = await TryAddPhysician(sysPhysicians, xLabPatient.visit.sample.doc_code, xLabPatient, clientId);
+                visit.Samples[0].Ordering_provider = phyId;
+                if (phyId != null)
                 {
-                    var phy = sysPhysicians.Find(p => p.code == xLabPatient.visit.sample.doc_code);
+                    var phy = sysPhysicians.Find(p => p.id == phyId);
                     var userId = await GetOrAddPhysicianAsUser(sysUsers, phy.code, xLabPatient.visit.sample.s_orderphysician, clientId);
                 }
             }
@@ -360,7 +360,7 @@ WHERE p.module_name = 'units_weight'";
 
         async Task<int?> GetOrAddUser(List<UserViewModel> sysUsers, string UserCode_, int? UserId_, string clientId)
         {
-            if (UserCode_.Length > clientId.Length && UserCode_.Contains(clientId))
+            if (UserCode_.Length > clientId.Length && UserCode_.StartsWith(clientId))
                 UserCode_ = UserCode_.Substring(clientId.Length);
 
             var sysUsr = sysUsers.FirstOrDefault(itm => string.Compare(itm.code, UserCode_, StringComparison.OrdinalIgnoreCase) == 0);
@@ -424,7 +424,7 @@ WHERE p.module_name = 'units_weight'";
 
                 var pwd = phy.doc_password?.Trim();
                 if (string.IsNullOrEmpty(pwd))
-                    pwd = $"#{phy.doc_code}#";
+                    pwd = Convert.ToBase64String(RandomNumberGenerator.GetBytes(16));
 
                 newUser.password = PasswordHash.HashPassword(pwd);
 
