@@ -10,7 +10,7 @@ using WebPortal.Types;
 using xLab.Types;
 using Xunit;
 
-// Runs against the MariaDB databases that 002_WebPortalServices/sql/setup.sh loads
+// Runs against the MariaDB databases that WebPortalServices/sql/setup.sh loads
 public class ApiServiceTests
 {
     const string ClientId = "demo";
