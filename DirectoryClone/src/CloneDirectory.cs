@@ -43,7 +43,6 @@ namespace DirectoryClone
 
             try
             {
-                Directory.GetDirectories(SourceDir);
                 foreach (string d in
                           Directory.GetDirectories(SourceDir))
                 {
@@ -54,8 +53,7 @@ namespace DirectoryClone
                     }
                     // Awaits the subfolder copy. A false result stops the
                     // copy without a Done report at this level.
-                    var result = CloneDirAsync(d, Path.Combine(DestDir, dirName), progress_, true);
-                    if (!await result)
+                    if (!await CloneDirAsync(d, Path.Combine(DestDir, dirName), progress_, true))
                         return false;
                 }
                 String[] files = Directory.GetFiles(SourceDir);
@@ -91,12 +89,8 @@ namespace DirectoryClone
         private static int TotalFileCount(string path)
         {
             //get path files count
-            int count = 0;
-
             // GetFileCount searches recursively, so subfolder files are counted too.
-            count += GetFileCount(path);
-
-            return count;
+            return GetFileCount(path);
 
 
         }
@@ -105,7 +99,6 @@ namespace DirectoryClone
         {
 
             return Directory.EnumerateFiles(directory ?? "", "*.*", SearchOption.AllDirectories)
-                             .Select(file => file)
                              .Count();
         }
 
