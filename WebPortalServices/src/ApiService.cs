@@ -205,7 +205,7 @@ WHERE p.module_name = 'units_weight'";
                 if (phyId != null)
                 {
                     var phy = sysPhysicians.Find(p => p.id == phyId);
-                    var userId = await GetOrAddPhysicianAsUser(sysUsers, phy.code, xLabPatient.visit.sample.s_orderphysician, clientId_);
+                    await GetOrAddPhysicianAsUser(sysUsers, phy.code, xLabPatient.visit.sample.s_orderphysician, clientId_);
                 }
                 else
                 {
@@ -336,7 +336,7 @@ WHERE p.module_name = 'units_weight'";
                 if (phyId != null)
                 {
                     var phy = sysPhysicians.Find(p => p.id == phyId);
-                    var userId = await GetOrAddPhysicianAsUser(sysUsers, phy.code, xLabPatient.visit.sample.s_orderphysician, clientId);
+                    await GetOrAddPhysicianAsUser(sysUsers, phy.code, xLabPatient.visit.sample.s_orderphysician, clientId);
                 }
             }
 
@@ -370,7 +370,7 @@ WHERE p.module_name = 'units_weight'";
             try
             {
                 var xUsrFilter = await this.xLab_UserAsync(UserId_.Value);
-                var xUsr = xUsrFilter.First() as UserDtoType;
+                var xUsr = xUsrFilter.First();
 
                 var newUser = new UserAddModel
                 {
@@ -392,7 +392,7 @@ WHERE p.module_name = 'units_weight'";
 
                 return sysUsr.id;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return -1;
             }
@@ -439,7 +439,7 @@ WHERE p.module_name = 'units_weight'";
 
                 return sysUsr.id;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return -1;
             }
