@@ -271,15 +271,15 @@ WHERE p.module_name = 'units_weight'";
 
             if (xLabPatient.visit.VisitInsurance.vins_sinsurance != null)
             {
-                var pins = sysInsuranceCompanies.Find(i => i.CarrierCode == xLabPatient.visit.VisitInsurance.secondarycarrier);
-                if (pins == null)
+                var sins = sysInsuranceCompanies.Find(i => i.CarrierCode == xLabPatient.visit.VisitInsurance.secondarycarrier);
+                if (sins == null)
                 {
                     var insfilter = await xLab_InsuranceCompany(xLabPatient.visit.VisitInsurance.vins_sinsurance.Value);
-                    pins = insfilter[0].ToWebPortalType();
-                    await AddInsuranceCompany(clientId, pins);
+                    sins = insfilter[0].ToWebPortalType();
+                    await AddInsuranceCompany(clientId, sins);
                 }
 
-                visit.VisitInsurance.sinsid = pins.Idx;
+                visit.VisitInsurance.sinsid = sins.Idx;
             }
 
             if (visit.VisitInsurance.recordstatus == "Existing")
@@ -409,8 +409,8 @@ WHERE p.module_name = 'units_weight'";
 
             try
             {
-                var xUsrFilter = await xLab_PhysicianAsync(PhysicianId_.Value);
-                var phy = xUsrFilter.First();
+                var phyfilter = await xLab_PhysicianAsync(PhysicianId_.Value);
+                var phy = phyfilter.First();
 
                 var newUser = new UserAddModel
                 {
